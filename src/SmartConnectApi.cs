@@ -1,4 +1,4 @@
-using WelraRix.Eftpos.SmartConnect.SmartConnectResponse;
+using static WelraRix.Eftpos.SmartConnect.SmartConnectResponse;
 using RestSharp;
 using System;
 using System.Diagnostics;

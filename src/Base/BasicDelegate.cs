@@ -1,0 +1,4 @@
+namespace WelraRix.Eftpos.Base
+{
+    public delegate void BasicDelegate();
+}
