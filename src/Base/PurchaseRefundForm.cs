@@ -30,7 +30,7 @@ namespace WelraRix.Eftpos.Base
             {
                 Dock = DockStyle.Top,
                 Height = 40,
-                Text = string.Format("Amount: {0:C}   Cash-out: {1:C}", action.AmountPayment, action.AmountCashout)
+                Text = string.Format("Amount: ${0:0.00}   Cash-out: ${1:0.00}", action.AmountPayment, action.AmountCashout)
             };
             FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 36 };
             buttons.Controls.AddRange(new Control[] { _RetryButton, _CancelButton, _ResetButton });
