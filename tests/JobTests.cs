@@ -199,6 +199,20 @@ namespace WelraRix.Eftpos.SmartConnect.Tests
             }
         }
 
+        [Fact]
+        public void TheOperatorsResetRecoversAHungTransaction()
+        {
+            using (Till till = new Till(pendingPolls: 5))
+            using (Operator person = new Operator("Reset", "Close"))
+            {
+                EftposAction action = till.Run(Act.Action_AdvancePurchase, 15);
+
+                Assert.Equal(Status.Succeeded, action.EftposStatus);
+                Assert.Contains("CancelPurchaseRefund: Reset clicked by user", till.Log);
+                Assert.Contains("|Succeeded" + Environment.NewLine, person.Seen[1]);
+            }
+        }
+
         [Theory]
         [InlineData("ExitBeforeRefSet", "Running", "The transaction reference was not saved before failure.")]
         [InlineData("ExitBeforeReturn", "Succeeded", "")]

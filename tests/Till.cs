@@ -109,7 +109,8 @@ namespace WelraRix.Eftpos.SmartConnect.Tests
                 {
                     Seen.Add(string.Join("|", All(form).Select(c => c.Text)));
                     _Buttons.Dequeue();
-                    button.PerformClick();
+                    // Pressed from the message loop, so that a dialog it opens leaves this timer running.
+                    form.BeginInvoke(new Action(button.PerformClick));
                     return;
                 }
             }
