@@ -125,6 +125,9 @@ namespace WelraRix.Eftpos.SmartConnect
         {
             if (!response.HasError)
                 SimpleActionPrintReceipt(response);
+            // A receipt that could not be printed has failed the action already.
+            if (_EftposAction.EftposStatus == EftposAction.eStatus.Failed)
+                return;
 
             string errorLogTemplate = "";
             string function = response.data.Function;
