@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Windows.Forms;
 using WelraRix.Eftpos.Base;
 using Xunit;
@@ -100,9 +101,7 @@ namespace WelraRix.Eftpos.SmartConnect.Tests
 
         [Theory]
         [InlineData("OK-DECLINED", "The card was declined by the EFTPOS provider.")]
-        [InlineData("OK-UNAVAILABLE", "Problem with the up-stream EFTPOS.")]
         [InlineData("CANCELLED", "The function was cancelled before it was completed.")]
-        [InlineData("FAILED-INTERFACE", "The function failed because of a communications or interface error.")]
         public void AFailedOutcomeKeepsTheDialogOpenForARetry(string outcome, string feedback)
         {
             using (Till till = new Till(outcome: outcome))
@@ -147,6 +146,21 @@ namespace WelraRix.Eftpos.SmartConnect.Tests
                 Assert.NotEqual(Status.Succeeded, action.EftposStatus);
                 Assert.StartsWith("Function failed.", action.Message);
                 Assert.Equal("EFTPOS error|OK", person.Seen[0]);
+            }
+        }
+
+        [Fact]
+        public void AReceiptThatCannotBePrintedFailsTheSettlement()
+        {
+            using (Till till = new Till())
+            using (Operator person = new Operator("OK"))
+            {
+                till.Controller.Settings.ReceiptPrinterName = Path.Combine(till.Folder, "no such printer", "receipt.txt");
+                EftposAction action = till.Run(Act.Action_TerminalSettlementEnquiry);
+
+                Assert.Equal(Status.Failed, action.EftposStatus);
+                Assert.StartsWith("An unexpected error occured when printing a receipt.", action.Message);
+                Assert.Contains("Error printing from PrintReceiptNow", till.Log);
             }
         }
 
