@@ -11,7 +11,7 @@ namespace Example
     /// Does the point-of-sale program's part: builds the settings and the controller, then runs one
     /// command and prints what comes back.
     /// Usage: Example.exe BASE_URL PRINTER_FILE COMMAND [PAYMENT [CASHOUT]]
-    ///        [--till NAME] [--duplicate] [--debug ExitBeforeRefSet|ExitBeforeReturn|ExitBeforeCommit] [--timeout SECONDS]
+    ///        [--till NAME] [--system CODE] [--duplicate] [--debug ExitBeforeRefSet|ExitBeforeReturn|ExitBeforeCommit] [--timeout SECONDS]
     /// COMMAND is pair CODE, recover, or an action such as Action_AdvancePurchase.
     /// </summary>
     static class Program
@@ -31,7 +31,7 @@ namespace Example
                 ReceiptPrinterName = args[1],
                 PrintDuplicateEftposReceipt = Option("--duplicate", null) != null
             };
-            using (SmartConnectController controller = new SmartConnectController(settings, args[0], "POS01"
+            using (SmartConnectController controller = new SmartConnectController(settings, args[0], Option("--system", "POS01")
                 , int.Parse(Option("--timeout", "30"))))
             {
                 controller.DebugAction = (EftposDebugActions.eAction)Enum.Parse(typeof(EftposDebugActions.eAction), Option("--debug", "None"));
