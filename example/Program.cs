@@ -49,8 +49,7 @@ namespace Example
                 {
                     controller.RecoverTransaction();
                     // The controller keeps the recovered outcome in the saved last transaction.
-                    using (StreamReader reader = new StreamReader(Path.Combine(Path.GetDirectoryName(controller.LogFileName)
-                        , EftposControllerBase.LastTransactionFileName)))
+                    using (StreamReader reader = new StreamReader(controller.LastTransactionPath))
                     {
                         action = (EftposAction)new XmlSerializer(typeof(EftposAction)).Deserialize(reader);
                     }

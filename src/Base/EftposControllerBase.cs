@@ -10,11 +10,6 @@ namespace WelraRix.Eftpos.Base
     /// </summary>
     public abstract class EftposControllerBase
     {
-        /// <summary>
-        /// The saved last transaction lies beside the log under this name.
-        /// </summary>
-        public const string LastTransactionFileName = "LastTransaction.xml";
-
         protected EftposAction _EftposAction = new EftposAction();
         protected PurchaseRefundForm _PurchaseRefundForm;
         protected SimpleActionForm _SimpleActionForm;
@@ -32,9 +27,12 @@ namespace WelraRix.Eftpos.Base
         public string LastMessage { get { return _EftposAction.Message; } }
         public string LogFileName { get; set; } = Path.GetFullPath("eftpos.log");
 
-        private string LastTransactionPath
+        /// <summary>
+        /// The saved last transaction lies beside the log.
+        /// </summary>
+        public string LastTransactionPath
         {
-            get { return Path.Combine(Path.GetDirectoryName(Path.GetFullPath(LogFileName)), LastTransactionFileName); }
+            get { return Path.Combine(Path.GetDirectoryName(Path.GetFullPath(LogFileName)), "LastTransaction.xml"); }
         }
 
         public virtual string VersionInfo
