@@ -49,10 +49,11 @@ namespace Example
                 {
                     controller.RecoverTransaction();
                     // The controller keeps the recovered outcome in the saved last transaction.
-                    using (StreamReader reader = new StreamReader(controller.LastTransactionPath))
-                    {
-                        action = (EftposAction)new XmlSerializer(typeof(EftposAction)).Deserialize(reader);
-                    }
+                    if (File.Exists(controller.LastTransactionPath))
+                        using (StreamReader reader = new StreamReader(controller.LastTransactionPath))
+                        {
+                            action = (EftposAction)new XmlSerializer(typeof(EftposAction)).Deserialize(reader);
+                        }
                     // The message of an outcome that could not be looked up is not saved.
                     action.Message = controller.LastMessage;
                 }
