@@ -218,7 +218,7 @@ namespace SmartConnectServer
             // A card refund is signed for by the customer.
             receipt.Append(outcome + (accepted && isCard && isRefund ? " WITH SIG\nSIGNATURE ____________\n" : "\n"));
             data["Receipt"] = receipt.ToString();
-            if (transaction.Function.StartsWith("Card.") || transaction.Function.StartsWith("QR."))
+            if (isCard || transaction.Function.StartsWith("QR."))
                 LastReceipt = data["Receipt"].ToString();
             return data;
         }
