@@ -17,8 +17,8 @@ namespace WelraRix.Eftpos.SmartConnect
         public const String Function_CardCashAdvance = "Card.CashAdvance";
         public const String Function_CardPurchasePlusCash = "Card.PurchasePlusCash";
         public const String Function_CardRefund = "Card.Refund";
-        public const String Function_QRDisplayPurchase = "QR.Consumer.Purchase";
-        public const String Function_QRScanPurchase = "QR.Merchant.Purchase";
+        public const String Function_QRConsumerPurchase = "QR.Consumer.Purchase";
+        public const String Function_QRMerchantPurchase = "QR.Merchant.Purchase";
         public const String Function_QRRefund = "QR.Refund";
 
         public const String TransResult_OkAccepted = "OK-ACCEPTED";
@@ -328,12 +328,12 @@ namespace WelraRix.Eftpos.SmartConnect
 
         public RootObject QRScanPurchase(Decimal purchaseAmount)
         {
-            return QRPurchaseRefund(purchaseAmount, Function_QRDisplayPurchase);
+            return QRPurchaseRefund(purchaseAmount, Function_QRConsumerPurchase);
         }
 
         public RootObject QRDisplayPurchase(Decimal purchaseAmount)
         {
-            return QRPurchaseRefund(purchaseAmount, Function_QRScanPurchase);
+            return QRPurchaseRefund(purchaseAmount, Function_QRMerchantPurchase);
         }
 
         public RootObject QRRefund(Decimal refundAmount)
