@@ -130,13 +130,12 @@ namespace WelraRix.Eftpos.SmartConnect
                 return;
 
             string errorLogTemplate = "";
-            string function = response.data.Function;
             // Logon has its own success test on TransactionResult, not Result. HasLoggedOn is
             // cleared first so any failure leaves it false.
-            if (function == "Acquirer.Logon")
+            if (response.data.Function == SmartConnectApi.Function_AcquirerLogon)
             {
                 HasLoggedOn = false;
-                if (response.data.TransactionResult == "OK-ACCEPTED")
+                if (response.data.TransactionResult == SmartConnectApi.TransResult_OkAccepted)
                 {
                     HasLoggedOn = true;
                     LogAdd("Logged on successfully", true);
@@ -147,7 +146,7 @@ namespace WelraRix.Eftpos.SmartConnect
                     string errorText = "";
                     // A pending status means the outcome is unknown, not refused, so the message
                     // leaves out the service error text.
-                    if (response.transactionStatus == "PENDING")
+                    if (response.transactionStatus == SmartConnectApi.TransactionStatus_Pending)
                     {
                         errorText = "The logon response is delayed, so Ibis cannot determine if the logon was successful.";
                         errorLogTemplate = string.Format("{1}{0}{0}See the Ibis eftpos log '{2}' for more details."
@@ -168,14 +167,14 @@ namespace WelraRix.Eftpos.SmartConnect
                 return;
             }
 
-            if (response.data.Result == "OK")
+            if (response.data.Result == SmartConnectApi.Result_Ok)
             {
                 _EftposAction.EftposStatus = EftposAction.eStatus.Succeeded;
             }
             else
             {
                 string errorText = "";
-                if (response.transactionStatus == "PENDING")
+                if (response.transactionStatus == SmartConnectApi.TransactionStatus_Pending)
                 {
                     errorText = "The function response is delayed, so Ibis cannot determine if the function was successful.";
                     errorLogTemplate = string.Format("{1}{0}{0}See the Ibis eftpos log '{2}' for more details."
@@ -395,23 +394,23 @@ namespace WelraRix.Eftpos.SmartConnect
             {
                 switch (response.data.Result)
                 {
-                    case "OK":
+                    case SmartConnectApi.Result_Ok:
                         ResolveOKResponse(response);
                         break;
 
-                    case "CANCELLED":
+                    case SmartConnectApi.Result_Cancelled:
                         LastPurchaseRefundFeedback = "The function was cancelled before it was completed.";
                         break;
 
-                    case "FAILED":
+                    case SmartConnectApi.Result_Failed:
                         LastPurchaseRefundFeedback = "The function failed.";
                         break;
 
-                    case "FAILED-INTERFACE":
+                    case SmartConnectApi.Result_FailedInterface:
                         LastPurchaseRefundFeedback = "The function failed because of a communications or interface error.";
                         break;
 
-                    case "DELAYED-TRANSACTION":
+                    case SmartConnectApi.Result_DelayedTransaction:
                         LastPurchaseRefundFeedback = "The function result is still pending as the transaction is taking longer than expected.";
                         break;
                 }
@@ -420,14 +419,14 @@ namespace WelraRix.Eftpos.SmartConnect
                 // the first switch is ready to log.
                 switch (response.data.Result)
                 {
-                    case "CANCELLED":
-                    case "FAILED":
-                    case "FAILED-INTERFACE":
+                    case SmartConnectApi.Result_Cancelled:
+                    case SmartConnectApi.Result_Failed:
+                    case SmartConnectApi.Result_FailedInterface:
                         LogAdd(LastPurchaseRefundFeedback, true);
 
                         // On a polling response, a failure before COMPLETED is not final, so the
                         // transaction stays open for recovery.
-                        if (response.IsPolling && response.transactionStatus != "COMPLETED")
+                        if (response.IsPolling && response.transactionStatus != SmartConnectApi.TransactionStatus_Completed)
                         {
                             LogResponse("PurchaseRefundResponse: calling polling url", response);
                             _EftposAction.EftposStatus = EftposAction.eStatus.Running;
@@ -441,7 +440,7 @@ namespace WelraRix.Eftpos.SmartConnect
                         }
                         break;
 
-                    case "DELAYED-TRANSACTION":
+                    case SmartConnectApi.Result_DelayedTransaction:
 
                         if (response.IsPolling)
                             LogResponse("PurchaseRefundResponse: calling polling url", response);
@@ -487,35 +486,31 @@ namespace WelraRix.Eftpos.SmartConnect
         /// </summary>
         private void ResolveOKResponse(SmartConnectResponse.RootObject response)
         {
-            string tr = response.data.TransactionResult;
-            const string accepted = "OK-ACCEPTED";
-
-            switch (tr)
+            switch (response.data.TransactionResult)
             {
-                case accepted:
+                case SmartConnectApi.TransResult_OkAccepted:
                     LogAdd(string.Format("ResolveOKResponse OKAccepted for :{0} "
                         , response.data.Function), false);
                     _EftposAction.EftposStatus = EftposAction.eStatus.Succeeded;
 
-                    string fn = response.data.Function;
-                    switch (fn)
+                    switch (response.data.Function)
                     {
-                        case "Card.Purchase":
-                        case "Card.CashAdvance":
-                        case "Card.PurchasePlusCash":
-                        case "Card.Refund":
+                        case SmartConnectApi.Function_CardPurchase:
+                        case SmartConnectApi.Function_CardCashAdvance:
+                        case SmartConnectApi.Function_CardPurchasePlusCash:
+                        case SmartConnectApi.Function_CardRefund:
                             _EftposAction.CardType = response.data.CardType;
                             _EftposAction.ProviderTxnRef = string.Format("TRAN:{0}"
                                 , response.data.AcquirerRef);
                             _EftposAction.EftposStatus = EftposAction.eStatus.Succeeded;
                             break;
 
-                        case "QR.Consumer.Purchase":
-                        case "QR.Merchant.Purchase":
-                        case "QR.Refund":
+                        case SmartConnectApi.Function_QRConsumerPurchase:
+                        case SmartConnectApi.Function_QRMerchantPurchase:
+                        case SmartConnectApi.Function_QRRefund:
                             string qrType = response.data.QrPaymentProvider;
                             if (string.IsNullOrWhiteSpace(response.data.QrPaymentProvider))
-                                qrType = "qrpayment";
+                                qrType = SmartConnectApi.PaymentType_DefaultQR;
 
                             _EftposAction.QRPaymentType = qrType;
                             _EftposAction.ProviderTxnRef = response.transactionId;
@@ -524,35 +519,35 @@ namespace WelraRix.Eftpos.SmartConnect
                     }
                     break;
 
-                case "CANCELLED":
+                case SmartConnectApi.TransResult_Cancelled:
                     LastPurchaseRefundFeedback = "The transaction was cancelled before it was completed.";
                     LogAdd(LastPurchaseRefundFeedback, true);
                     _EftposAction.EftposStatus = EftposAction.eStatus.Failed;
                     _EftposAction.InTransaction = false;
                     break;
 
-                case "OK-DECLINED":
+                case SmartConnectApi.TransResult_OkDeclined:
                     LastPurchaseRefundFeedback = "The card was declined by the EFTPOS provider.";
                     LogAdd(LastPurchaseRefundFeedback, true);
                     _EftposAction.EftposStatus = EftposAction.eStatus.Failed;
                     _EftposAction.InTransaction = false;
                     break;
 
-                case "OK-UNAVAILABLE":
+                case SmartConnectApi.TransResult_OkUnavailable:
                     LastPurchaseRefundFeedback = "Problem with the up-stream EFTPOS.Transaction cannot be prcoessed at this time.";
                     LogAdd(LastPurchaseRefundFeedback, true);
                     _EftposAction.EftposStatus = EftposAction.eStatus.Failed;
                     _EftposAction.InTransaction = false;
                     break;
 
-                case "FAILED":
+                case SmartConnectApi.TransResult_Failed:
                     LastPurchaseRefundFeedback = "The Transaction failed.";
                     LogAdd(LastPurchaseRefundFeedback, true);
                     _EftposAction.EftposStatus = EftposAction.eStatus.Failed;
                     _EftposAction.InTransaction = false;
                     break;
 
-                case "FAILED-INTERFACE":
+                case SmartConnectApi.TransResult_FailedInterface:
                     LastPurchaseRefundFeedback = "The Transaction failed because of a communication or interface error.";
                     LogAdd(LastPurchaseRefundFeedback, true);
                     _EftposAction.EftposStatus = EftposAction.eStatus.Failed;
@@ -581,7 +576,7 @@ namespace WelraRix.Eftpos.SmartConnect
 
             LogAdd("Beginning GetTransResult", false);
             if (string.IsNullOrWhiteSpace(_EftposAction.RecoveryUrl))
-                resultCode = "UNKNOWN";
+                resultCode = SmartConnectApi.Result_Unknown;
             else
             {
                 SmartConnectResponse.RootObject response = SmartConnectApi.GetTransResult(
@@ -597,18 +592,18 @@ namespace WelraRix.Eftpos.SmartConnect
             string userMessage = "";
             switch (resultCode)
             {
-                case "OK":
+                case SmartConnectApi.Result_Ok:
                     _EftposAction.Message = LastPurchaseRefundFeedback;
                     _RecoverTransactionForm.BeginInvoke(new BasicDelegate(UpdateRecoverTransactionForm));
                     break;
 
-                case "DELAYED-TRANSACTION":
+                case SmartConnectApi.Result_DelayedTransaction:
                     userMessage = string.Format("The transaction is taking longer than expected to complete, so the outcome is not known at this time.Check all your EFTPOS connections and try again.");
                     _EftposAction.Message = userMessage;
                     _RecoverTransactionForm.BeginInvoke(new BasicDelegate(UpdateRecoverTransactionForm));
                     break;
 
-                case "UNKNOWN":
+                case SmartConnectApi.Result_Unknown:
                     userMessage = "The transaction reference was not saved before failure.The outcome of the transaction cannot be determined by Ibis.You will need to fail this transaction and complete the sale manually.";
                     _EftposAction.Message = userMessage;
                     _RecoverTransactionForm.BeginInvoke(new BasicDelegate(UpdateRecoverTransactionForm));
